@@ -518,7 +518,7 @@ namespace SolreLia
         /// </summary>
         private ServerStatus? _lastServerStatus;
         /// <summary>
-        /// This holds the previous launcher state, so that a GameRunning to ReadyToLaunch
+        /// This holds the previous launcher state, so that a GameRunning to None
         /// transition can be detected.
         /// </summary>
         private LauncherState _previousLauncherState;
@@ -758,9 +758,9 @@ namespace SolreLia
             Logger.Info($"Launcher state updated: {state}");
 
             // Logic for showing launcher after game exit
-            if (_previousLauncherState == LauncherState.GameRunning && state == LauncherState.ReadyToLaunch)
+            if (_previousLauncherState == LauncherState.GameRunning && state == LauncherState.None)
             {
-                // Check config AND ensure updater is NOT running (implied by ReadyToLaunch, but good visibility)
+                // Check config AND ensure updater is NOT running (implied by None, but good visibility)
                 if (ConfigManager.UserSettings?.ShowLauncherAfterGameExit == true)
                 {
                     Logger.Info("Game exited, bringing launcher to front.");
@@ -1275,13 +1275,13 @@ namespace SolreLia
             if (null != _lastResponse)
             {
                 // Indeterminate phases should not show byte/percent progress
-                bool isIndeterminate = _lastResponse.Phase == UpdatePhase.Patching
+                bool isIndeterminate = _lastResponse.Phase == UpdatePhase.Applying
                                        || _lastResponse.Phase == UpdatePhase.Verifying;
 
                 // Hide percent/progress controls during indeterminate phases
                 SetProgressDetailsVisible(!isIndeterminate);
 
-                // Patching and Verifying have no byte progress, so only the phase text with 0 to 3
+                // Applying and Verifying have no byte progress, so only the phase text with 0 to 3
                 // dots is shown.
                 if (isIndeterminate)
                 {
@@ -1380,25 +1380,25 @@ namespace SolreLia
             {
                 UpdatePhase.Preparing => UiText.GetText("TEXT_STATE_UPDATE_PREPARING"),
                 UpdatePhase.Downloading => UiText.GetText("TEXT_STATE_UPDATE_DOWNLOADING"),
-                UpdatePhase.Patching => UiText.GetText("TEXT_STATE_UPDATE_APPLYING"),
+                UpdatePhase.Applying => UiText.GetText("TEXT_STATE_UPDATE_APPLYING"),
                 UpdatePhase.Verifying => UiText.GetText("TEXT_STATE_UPDATE_VERIFYING"),
                 UpdatePhase.Cleanup => UiText.GetText("TEXT_STATE_UPDATE_CLEANUP"),
                 UpdatePhase.Paused => UiText.GetText("TEXT_STATE_PAUSED"),
                 UpdatePhase.Completed => UiText.GetText("TEXT_STATE_PATCH_DONE"),
-                UpdatePhase.Started => UiText.GetText("TEXT_STATE_PAUSED"),
+                UpdatePhase.Cancelled => UiText.GetText("TEXT_STATE_PAUSED"),
                 UpdatePhase.Failed => UiText.GetText("TEXT_STATE_FAILED"),
                 _ => phase.ToString()
             };
         }
 
         /// <summary>
-        /// These phases show animated dots instead of a speed. Patching and Verifying are caught
+        /// These phases show animated dots instead of a speed. Applying and Verifying are caught
         /// earlier as indeterminate, so here only Preparing and Cleanup reach the dots.
         /// </summary>
         private static bool IsProcessingAnimationPhase(UpdatePhase phase)
         {
             return phase == UpdatePhase.Preparing
-                || phase == UpdatePhase.Patching
+                || phase == UpdatePhase.Applying
                 || phase == UpdatePhase.Verifying
                 || phase == UpdatePhase.Cleanup;
         }

@@ -10,6 +10,20 @@ public class NewsRootModel
     public List<NewsItemModel> Data { get; set; } = new List<NewsItemModel>();
 }
 
+/// <summary>
+/// One news entry as the news list and carousel show it; Type is the tab key it was parsed into.
+/// </summary>
+public class NewsItemModel
+{
+    public string Id { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Summary { get; set; } = string.Empty;
+    public string PublishDate { get; set; } = string.Empty;
+    public string ImageUrl { get; set; } = string.Empty;
+    public string LinkUrl { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+}
+
 public class NewsTabData
 {
     /// <summary>

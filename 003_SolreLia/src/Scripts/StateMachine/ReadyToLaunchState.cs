@@ -116,7 +116,7 @@ namespace SolreLia.Scripts.StateMachine
             var process = MainWindow.LaunchGame();
             if (process != null)
             {
-                StateMachine.SetState(new GameRunningState(Context, StateMachine, process, previousState: 1));
+                StateMachine.SetState(new GameRunningState(Context, StateMachine, process, launchAttempt: 1));
             }
             else
             {

@@ -287,11 +287,11 @@ public partial class FeedbackWindow : Window
             var score = await service.SubmitAsync(
                 category: (FeedbackCategory)categoryId,
                 description: description,
-                machineId: MachineId.Get(),
-                launcherVersion: launcherVersion,
-                os: "Windows",
+                playerId: MachineId.Get(),
+                clientVersion: launcherVersion,
+                platform: "Windows",
                 attachmentHashes: hashes,
-                kips: kips);
+                logHashes: kips);
 
             // Quota is spent only after the server accepted the feedback. A failed upload or
             // submit leaves the weekly count unchanged, so the player can retry.

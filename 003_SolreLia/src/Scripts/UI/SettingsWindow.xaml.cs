@@ -298,8 +298,8 @@ namespace SolreLia.Scripts.UI
         {
             var blocking = BlockingWindow.CreateAndShow(
                 UiText.GetText("TEXT_VALIDATING_CLIENT_FILES"),
-                showSpinner: false,
-                showDelayMs: 500);
+                showCancelButton: false,
+                delayMilliseconds: 500);
             // If validation throws, isValid stays false, and the user is led into the
             // update/repair path exactly as for invalid files.
             bool isValid = false;
@@ -335,8 +335,8 @@ namespace SolreLia.Scripts.UI
             bool isNewest = false;
             var blocking = BlockingWindow.CreateAndShow(
                 UiText.GetText("TEXT_CHECKING_FOR_UPDATES"),
-                showSpinner: false,
-                showDelayMs: 500);
+                showCancelButton: false,
+                delayMilliseconds: 500);
             try
             {
                 isNewest = await CheckForNewVersionAsync();
@@ -383,8 +383,8 @@ namespace SolreLia.Scripts.UI
         {
             var blocking = BlockingWindow.CreateAndShow(
                 UiText.GetText("TEXT_REPAIRING_CLIENT_FILES"),
-                showSpinner: false,
-                showDelayMs: 500);
+                showCancelButton: false,
+                delayMilliseconds: 500);
             bool success = false;
             try
             {
@@ -465,8 +465,8 @@ namespace SolreLia.Scripts.UI
 
                 var blocking = BlockingWindow.CreateAndShow(
                     UiText.GetText("TEXT_CHECKING_FOR_UPDATES"),
-                    showSpinner: false,
-                    showDelayMs: 500);
+                    showCancelButton: false,
+                    delayMilliseconds: 500);
                 // There is no catch here. An exception propagates to the outer catch after the
                 // blocking window has been hidden.
                 bool isNewest;
@@ -665,8 +665,8 @@ namespace SolreLia.Scripts.UI
 
                 var blocking = BlockingWindow.CreateAndShow(
                     UiText.GetText("TEXT_MIGRATING_GAME"),
-                    showSpinner: false,
-                    showDelayMs: 500);
+                    showCancelButton: false,
+                    delayMilliseconds: 500);
 
                 bool success;
                 try
