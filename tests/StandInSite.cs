@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using SolreLia.Scripts.Config;
+using SolreLia.Scripts.Log;
 using StandIn;
 using UpdateSystem.Services;
 using Xunit;
@@ -27,9 +28,23 @@ internal static class StandInSite
 
     public static StandInServer Server { get; private set; } = null!;
 
+    /// <summary>The checkout, found upward from the test output by the solution file.</summary>
+    public static string RepositoryRoot
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "SolreLia.slnx")))
+                dir = dir.Parent!;
+            return dir.FullName;
+        }
+    }
+
     [ModuleInitializer]
     internal static void Start()
     {
+        // As App.OnStartup does, the log is configured before anything logs.
+        Logger.Initialize();
         Publisher.PrepareRootAsync(DataDirectory, Root, StoreOptions).GetAwaiter().GetResult();
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

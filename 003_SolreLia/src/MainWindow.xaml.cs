@@ -538,6 +538,17 @@ namespace SolreLia
             ButtonFeedback.Visibility = ConfigManager.Config?.EnablePlayerFeedback == true
                 ? Visibility.Visible
                 : Visibility.Collapsed;
+            // Each shortcut button takes its link and title from SocialLinks, keyed by its name
+            // without "Button" (ButtonQQ reads "QQ").
+            foreach (var shortcut in RightShortcutPanel.Children.OfType<QrCodeButton>())
+            {
+                string key = shortcut.Name.Substring("Button".Length);
+                if (ConfigManager.Config?.SocialLinks?.TryGetValue(key, out var url) == true)
+                {
+                    shortcut.Url = url;
+                    shortcut.Title = key;
+                }
+            }
             // Progress<T> captures the synchronisation context of the thread that creates it.
             // Because it is created here on the UI thread, OnUpdateProgress runs on the UI thread
             // even when reports come from the update task.

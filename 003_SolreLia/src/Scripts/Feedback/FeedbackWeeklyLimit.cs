@@ -20,12 +20,11 @@ public static class FeedbackWeeklyLimit
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StateRelativePath);
     }
 
-    /// <summary>返回 (ISO 周所在 ISO 年, 周数)。年使用 GetYear（边界年安全）。</summary>
+    /// <summary>返回 (ISO 周所在 ISO 年, 周数)。年与周都取自 ISOWeek（边界年安全）。</summary>
     private static (int isoYear, int isoWeek) GetCurrentIsoWeek()
     {
         var now = DateTime.Now;
-        int week = System.Globalization.CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(
-            now, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+        int week = System.Globalization.ISOWeek.GetWeekOfYear(now);
         int year = System.Globalization.ISOWeek.GetYear(now);
         return (year, week);
     }

@@ -39,7 +39,7 @@ namespace SolreLia.Scripts.UI
         private void ApplySettingsToUi()
         {
             // The stored code is passed through ResolveLanguageCode before it is matched against
-            // the item Tags ("zh-CN", "en-US"). If nothing matches, no item is selected and the
+            // the item Tags ("zh-CN", "en"). If nothing matches, no item is selected and the
             // combo box stays empty.
             var lang = LocalizationManager.ResolveLanguageCode(_userSettings.Language);
             foreach (var item in LanguageComboBox.Items)
