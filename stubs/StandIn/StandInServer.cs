@@ -3,7 +3,8 @@
 // feedback and telemetry gateway. It listens on http://*:<port>/ so that it answers for any host and can
 // be used as the HTTP proxy that the product is pointed at; the request path alone picks what it serves.
 //   GET, HEAD and POST of a file under the root answer that file (GET honours "Range: bytes=N-").
-//   POST /api/feedback/upload and /api/feedback/upload-log keep the multipart field "file" by its SHA-256.
+//   POST /api/feedback/upload and /api/feedback/upload-log keep the multipart field "file" by its SHA-256
+//   (400 with {"error": ...} when there is none, or it is empty).
 //   POST /api/feedback/submit, /api/telemetry/activity and /api/telemetry/update keep the body.
 // What is kept lands under <root>/kept.
 using System.Net;
@@ -141,6 +142,8 @@ public sealed class StandInServer : IDisposable
             using var buffer = new MemoryStream();
             await section.Body.CopyToAsync(buffer);
             byte[] bytes = buffer.ToArray();
+            if (bytes.Length == 0)
+                break;
             string hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
             string uploads = Path.Combine(KeptDirectory, "uploads");
             Directory.CreateDirectory(uploads);
