@@ -241,6 +241,8 @@ internal sealed class GameUpdateService
     private sealed class ProgressTracker(IProgress<UpdateProgress> progress, TransferControl control)
     {
         private readonly SpeedMeter _speed = new();
+        /// <summary>Keeps the reports in order, so a tick taken before a phase change never lands after it.</summary>
+        private readonly object _reportLock = new();
         private long _doneBytes;
         private volatile UpdatePhase _phase = UpdatePhase.Preparing;
         private string? _error;
@@ -257,8 +259,11 @@ internal sealed class GameUpdateService
 
         public void SetPhase(UpdatePhase phase)
         {
-            _phase = phase;
-            progress.Report(Snapshot());
+            lock (_reportLock)
+            {
+                _phase = phase;
+                progress.Report(Snapshot());
+            }
         }
 
         public void Fail(string error)
@@ -274,7 +279,8 @@ internal sealed class GameUpdateService
                 while (true)
                 {
                     await Task.Delay(ReportInterval, cancellationToken).ConfigureAwait(false);
-                    progress.Report(Snapshot());
+                    lock (_reportLock)
+                        progress.Report(Snapshot());
                 }
             }
             catch (OperationCanceledException)
