@@ -22,7 +22,7 @@ public sealed class HttpDownloader
         _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
     }
 
-    public string ResolveUrl(string resource)
+    private string ResolveUrl(string resource)
     {
         return Uri.TryCreate(resource, UriKind.Absolute, out var absolute) && absolute.Scheme.StartsWith("http", StringComparison.OrdinalIgnoreCase)
             ? resource

@@ -10,7 +10,7 @@ namespace UpdateSystem.Services;
 public static class HttpRetryPolicy
 {
     /// <summary>首次尝试加重试的总次数。</summary>
-    public const int MaxAttempts = 3;
+    private const int MaxAttempts = 3;
 
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(1);
 

@@ -7,9 +7,9 @@ namespace UpdateSystem.Services;
 /// </summary>
 public static class UpdatePathPlanner
 {
-    public const string StrategyNone = "none";
-    public const string StrategyPatch = "patch";
-    public const string StrategyFull = "full";
+    private const string StrategyNone = "none";
+    private const string StrategyPatch = "patch";
+    private const string StrategyFull = "full";
 
     public static UpdatePathPlan Plan(ReleaseRegistry registry, string? installedVersion)
     {
