@@ -1,4 +1,3 @@
-using System.Text.Json;
 using SolreLia.Scripts.Localization;
 using SolreLia.Scripts.Utils;
 using Xunit;
@@ -15,12 +14,7 @@ public class GameClientTests
         string source = StandInSite.NewTempDirectory();
         var clientFiles = Directory.EnumerateFiles(version, "*", SearchOption.AllDirectories)
             .Select(f => Path.GetRelativePath(version, f)).Append("version.json").ToList();
-        foreach (var file in clientFiles.SkipLast(1))
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, file))!);
-            File.Copy(Path.Combine(version, file), Path.Combine(source, file));
-        }
-        File.WriteAllText(Path.Combine(source, "version.json"), JsonSerializer.Serialize(new { version = "1.1.0" }));
+        StandInSite.CopyVersion("1.1.0", source);
         File.WriteAllText(Path.Combine(source, "notes.txt"), "not part of the client");
         string target = Path.Combine(StandInSite.NewTempDirectory(), "Game");
 

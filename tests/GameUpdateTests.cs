@@ -25,15 +25,7 @@ public class GameUpdateTests
         Service.DownloadLimitKbPerSec = 0;
         Service.Resume();
         if (installedVersion != null)
-        {
-            foreach (var file in Directory.EnumerateFiles(VersionDirectory(installedVersion), "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(gameDir, Path.GetRelativePath(VersionDirectory(installedVersion), file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Copy(file, target);
-            }
-            File.WriteAllText(Path.Combine(gameDir, "version.json"), JsonSerializer.Serialize(new { version = installedVersion }));
-        }
+            StandInSite.CopyVersion(installedVersion, gameDir);
         return gameDir;
     }
 

@@ -1,4 +1,3 @@
-using System.Resources;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using SolreLia.Scripts.Config;
@@ -31,19 +30,12 @@ public class LauncherFilesTests
 
     private static string LauncherSource => Path.Combine(StandInSite.RepositoryRoot, "003_SolreLia", "src");
 
-    /// <summary>Reads a WPF resource of the launcher as Application.GetResourceStream would find it.</summary>
-    private static Stream? LauncherResource(string packPath)
-    {
-        var resources = new ResourceManager("SolreLia.g", typeof(ConfigManager).Assembly);
-        return resources.GetStream(packPath.TrimStart('/').ToLowerInvariant());
-    }
-
     [Theory]
     [InlineData("Assets/Data/Text.json")]
     [InlineData("Assets/Data/Text.en.json")]
     public void Every_text_the_code_reads_is_in_the_language_file(string resource)
     {
-        using var stream = LauncherResource(resource);
+        using var stream = StandInSite.LauncherResource(resource);
         var texts = JsonSerializer.Deserialize<Dictionary<string, string>>(stream!)!;
         var keys = Directory.EnumerateFiles(LauncherSource, "*.cs", SearchOption.AllDirectories)
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), "\"((?:TEXT|UI)_[A-Z0-9_]+)\"").Select(m => m.Groups[1].Value))
@@ -59,14 +51,14 @@ public class LauncherFilesTests
             Assert.DoesNotContain($"{{{arguments}}}", text);
         }
 
-        Assert.NotNull(LauncherResource(texts["UI_LOGO_IMAGE"]));
+        Assert.NotNull(StandInSite.LauncherResource(texts["UI_LOGO_IMAGE"]));
     }
 
     [Fact]
     public void Images_the_launcher_loads_are_resources()
     {
         foreach (var image in new[] { "T_Launcher_Carousel_Dot_Active.png", "T_Launcher_Carousel_Dot_Deactive.png", "T_Battle_Logo.ico" })
-            Assert.NotNull(LauncherResource("Assets/Textures/" + image));
+            Assert.NotNull(StandInSite.LauncherResource("Assets/Textures/" + image));
     }
 
     [Fact]

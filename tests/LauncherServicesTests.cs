@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
-using System.Resources;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SolreLia.Scripts;
@@ -130,7 +129,7 @@ public class LauncherServicesTests
     /// </summary>
     private static void UseLauncherTexts(string resource)
     {
-        using var stream = new ResourceManager("SolreLia.g", typeof(ConfigManager).Assembly).GetStream(resource)!;
+        using var stream = StandInSite.LauncherResource(resource)!;
         typeof(LocalizationManager).GetField("_strings", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(LocalizationManager.Instance, JsonSerializer.Deserialize<Dictionary<string, string>>(stream));
     }

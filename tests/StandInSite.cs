@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Resources;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using SolreLia.Scripts.Config;
 using SolreLia.Scripts.Log;
 using StandIn;
@@ -89,6 +91,26 @@ internal static class StandInSite
         catch (Exception ex) when (ex.StackTrace?.Contains(nameof(ConfigManager.SetStartupRegistry)) == true)
         {
         }
+    }
+
+    /// <summary>Copies a published game version into a folder, with the version.json the launcher writes.</summary>
+    public static void CopyVersion(string version, string gameDir)
+    {
+        string source = Path.Combine(DataDirectory, "versions", version);
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(gameDir, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        File.WriteAllText(Path.Combine(gameDir, "version.json"), JsonSerializer.Serialize(new { version }));
+    }
+
+    /// <summary>Reads a WPF resource of the launcher as Application.GetResourceStream would find it.</summary>
+    public static Stream? LauncherResource(string packPath)
+    {
+        var resources = new ResourceManager("SolreLia.g", typeof(ConfigManager).Assembly);
+        return resources.GetStream(packPath.TrimStart('/').ToLowerInvariant());
     }
 
     public static string NewTempDirectory()
