@@ -57,7 +57,9 @@ public class LauncherFilesTests
     [Fact]
     public void Images_the_launcher_loads_are_resources()
     {
-        foreach (var image in new[] { "T_Launcher_Carousel_Dot_Active.png", "T_Launcher_Carousel_Dot_Deactive.png", "T_Battle_Logo.ico" })
+        var shortcuts = new[] { "Official", "QQ", "WeChat", "Weibo", "Bilibili", "DouYin", "XiaoHeiHe", "Steam" };
+        foreach (var image in shortcuts.SelectMany(key => new[] { $"T_Launcher_Icon_{key}.png", $"T_Launcher_QrCode_{key}.png" })
+            .Concat(new[] { "T_Launcher_Logo.png", "T_Launcher_Carousel_Dot_Active.png", "T_Launcher_Carousel_Dot_Deactive.png", "T_Battle_Logo.ico" }))
             Assert.NotNull(StandInSite.LauncherResource("Assets/Textures/" + image));
     }
 

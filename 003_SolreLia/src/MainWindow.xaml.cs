@@ -538,11 +538,13 @@ namespace SolreLia
             ButtonFeedback.Visibility = ConfigManager.Config?.EnablePlayerFeedback == true
                 ? Visibility.Visible
                 : Visibility.Collapsed;
-            // Each shortcut button takes its link and title from SocialLinks, keyed by its name
-            // without "Button" (ButtonQQ reads "QQ").
+            // Each shortcut button takes its link and title from SocialLinks, and its icon and QR
+            // picture from the textures, keyed by its name without "Button" (ButtonQQ reads "QQ").
             foreach (var shortcut in RightShortcutPanel.Children.OfType<QrCodeButton>())
             {
                 string key = shortcut.Name.Substring("Button".Length);
+                shortcut.IconSource = new BitmapImage(new Uri($"pack://application:,,,/Assets/Textures/T_Launcher_Icon_{key}.png"));
+                shortcut.QrCodePath = new BitmapImage(new Uri($"pack://application:,,,/Assets/Textures/T_Launcher_QrCode_{key}.png"));
                 if (ConfigManager.Config?.SocialLinks?.TryGetValue(key, out var url) == true)
                 {
                     shortcut.Url = url;

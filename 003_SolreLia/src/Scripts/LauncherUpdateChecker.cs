@@ -26,7 +26,7 @@ namespace SolreLia.Scripts
         private const string InstallRegistryValue = "installPath";
         private const string UninstallRegistryPath =
             @"Software\Microsoft\Windows\CurrentVersion\Uninstall\123456789_is1";
-        private const string LauncherExeName = "战争警戒启动器.exe";
+        private const string LauncherExeName = "SolreLia.exe";
 
         private static string UpdateConfigUrl => ConfigManager.Config?.UpdateConfigUrl;
 
