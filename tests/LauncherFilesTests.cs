@@ -90,6 +90,23 @@ public class LauncherFilesTests
     }
 
     [Fact]
+    public async Task Launcher_keeps_its_local_update_urls_when_no_remote_config_answers()
+    {
+        string remote = Path.Combine(StandInSite.Root, "PeldaRo_PC", "CN_Official", "0914", "launcher_config_260914.json");
+        File.Move(remote, remote + ".away");
+        try
+        {
+            await StandInSite.InitializeLauncherConfigAsync("""{ "UpdateCdnBaseUrl": "http://local.example/game/" }""");
+            Assert.Equal("http://local.example/game/", ConfigManager.Config!.UpdateCdnBaseUrl);
+        }
+        finally
+        {
+            File.Move(remote + ".away", remote);
+            await StandInSite.InitializeLauncherConfigAsync();
+        }
+    }
+
+    [Fact]
     public void Weekly_limit_allows_fifteen_submissions_and_refuses_the_sixteenth()
     {
         // The same name FeedbackWeeklyLimit uses (on Linux a file with a backslash in its name).

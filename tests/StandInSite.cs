@@ -78,12 +78,15 @@ internal static class StandInSite
     /// Loads the launcher's config as it starts. ConfigManager's Config\ paths name files with a
     /// backslash in their name here, so Load falls back to launcher_config.json in the base folder;
     /// and InitializeAsync ends in the Windows-only start-up registry step, which throws here after
-    /// everything is loaded.
+    /// everything is loaded. A test may give its own local config instead of the shipped one.
     /// </summary>
-    public static async Task InitializeLauncherConfigAsync()
+    public static async Task InitializeLauncherConfigAsync(string? localConfig = null)
     {
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Config", "launcher_config.json"),
-            Path.Combine(AppContext.BaseDirectory, "launcher_config.json"), overwrite: true);
+        string local = Path.Combine(AppContext.BaseDirectory, "launcher_config.json");
+        if (localConfig != null)
+            File.WriteAllText(local, localConfig);
+        else
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Config", "launcher_config.json"), local, overwrite: true);
         try
         {
             await ConfigManager.InitializeAsync();

@@ -175,8 +175,8 @@ namespace SolreLia
         }
 
         /// <summary>
-        /// Each tab's own lists are emptied and refilled from the response. An item goes into a
-        /// carousel list only when it has an image URL.
+        /// Each tab's own lists and the global carousel list are emptied and refilled from the
+        /// response. An item goes into a carousel list only when it has an image URL.
         /// </summary>
         private void ParseNewsData(NewsResponse resp)
         {
@@ -186,6 +186,7 @@ namespace SolreLia
                 _newsTabDic[key].NewsList.Clear();
                 _newsTabDic[key].CarouselList.Clear();
             }
+            _globalCarouselList.Clear();
 
             // Latest 列表
             if (resp.Latest != null && resp.Latest.Count > 0)
@@ -731,11 +732,13 @@ namespace SolreLia
         }
 
         /// <summary>
-        /// Timers and static event subscriptions are released here, so that singletons do not keep
-        /// the window alive.
+        /// Timers, static event subscriptions and the tray icon are released here, so that singletons
+        /// do not keep the window alive and no stale icon stays in the tray.
         /// </summary>
         private void MainWindow_Closed(object? sender, EventArgs e)
         {
+            _trayIcon?.Dispose();
+            _trayMenu?.Dispose();
             LocalizationManager.Instance.LanguageChanged -= OnLanguageChanged;
             StopUiRefresh();
             _uiRefreshTimer.Tick -= UiRefreshTimer_Tick;
@@ -815,8 +818,8 @@ namespace SolreLia
 
         private void InitNews()
         {
-            // The fetch runs on the thread pool. Only the control updates are sent back to the UI
-            // thread.
+            // The fetch runs on the thread pool. The lists the UI reads are rebuilt and the controls
+            // updated on the UI thread.
             _ = Task.Run(async () =>
             {
                 try
@@ -828,10 +831,10 @@ namespace SolreLia
                         // catch below and is only logged.
                         int totalNews = resp.Latest.Count + resp.Announcement.Count + resp.News.Count;
                         Logger.Info($"Fetched news payload, total items across lists={totalNews}");
-                        ParseNewsData(resp);
                         // 切回 UI 线程刷新界面
                         Dispatcher.Invoke(() =>
                         {
+                            ParseNewsData(resp);
                             InitNewsTab(_currentTab);
                             InitCarousel();
                             StartCarouselTimer();

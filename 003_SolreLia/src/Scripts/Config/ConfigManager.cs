@@ -181,6 +181,8 @@ public static class ConfigManager
             }
         }
 
+        // 上面已清空本地地址，全部失败时重新读取本地配置
+        Load();
         Log.Logger.Error("Failed to load remote launcher config from all configured URLs, continuing with local config.");
     }
 

@@ -50,8 +50,14 @@ namespace SolreLia.Scripts.Feedback
                 }
 
                 var size = new FileInfo(zipPath).Length;
-                // A zero-length file means the zip stream was never written.
-                if (size == 0)
+                // A zip without entries still holds its end record, so the entries are counted.
+                int entryCount;
+                using (var written = ZipFile.OpenRead(zipPath))
+                {
+                    entryCount = written.Entries.Count;
+                }
+
+                if (entryCount == 0)
                 {
                     SafeDelete(zipPath);
                     return null;

@@ -16,6 +16,7 @@ namespace SolreLia.Scripts.Log
     public static class Logger
     {
         private static ILog? _sLog;
+        private static bool _sConfigured;
 
         /// <summary>
         ///     Configures the logging system with log4net.config.
@@ -24,15 +25,16 @@ namespace SolreLia.Scripts.Log
         /// </summary>
         public static void Initialize()
         {
-            // Calling again is a no-op, but the Log property may already have set the logger
-            // without configuring, which would skip Configure here.
-            if (_sLog != null) // Already initialized
+            // Calling again is a no-op. The Log property may already have set the logger, so a
+            // separate flag tells whether Configure has run.
+            if (_sConfigured) // Already initialized
             {
                 return;
             }
 
-            // The logger is assigned before configuration, so a throw from Configure leaves it set
-            // and a retry will not reconfigure.
+            // The flag is set before configuration, so a throw from Configure leaves it set and a
+            // retry will not reconfigure.
+            _sConfigured = true;
             _sLog = LogManager.GetLogger("SolreLia");
             Configure();
         }
@@ -91,8 +93,8 @@ namespace SolreLia.Scripts.Log
         #region Logging Methods
 
         /// <summary>
-        /// Lazily creates the logger so logging before Initialize does not throw, though it then
-        /// uses whatever configuration log4net already has.
+        /// Lazily creates the logger so logging before Initialize does not throw; until Initialize
+        /// runs, it uses whatever configuration log4net already has.
         /// </summary>
         private static ILog Log => _sLog ??= LogManager.GetLogger("SolreLia");
 

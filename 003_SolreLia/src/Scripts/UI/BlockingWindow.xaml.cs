@@ -77,8 +77,9 @@ namespace SolreLia.Scripts.UI
                 return;
             }
 
-            // Hides the overlay while the owner is minimized so it does not stay on screen alone.
-            // Returns without resizing, because a minimized owner has no usable bounds.
+            // Hides the overlay while the owner is minimized so it does not stay on screen alone,
+            // and shows it again when the owner comes back. Returns without resizing, because a
+            // minimized owner has no usable bounds.
             if (_trackedOwner.WindowState == WindowState.Minimized)
             {
                 if (IsVisible)
@@ -87,6 +88,11 @@ namespace SolreLia.Scripts.UI
                 }
 
                 return;
+            }
+
+            if (!IsVisible)
+            {
+                base.Show();
             }
 
             // ActualWidth and ActualHeight are 0 before layout has run, so the requested Width and
@@ -275,6 +281,7 @@ namespace SolreLia.Scripts.UI
             }
 
             window.Hide();
+            window.Close();
             Instances.Remove(window);
         }
 
@@ -287,6 +294,7 @@ namespace SolreLia.Scripts.UI
             foreach (var window in Instances.ToList())
             {
                 window.Hide();
+                window.Close();
             }
             Instances.Clear();
         }

@@ -149,7 +149,9 @@ public partial class FeedbackWindow : Window
         _selectedAttachments.Clear();
         _selectedAttachments.AddRange(selected);
         RefreshAttachmentSummary();
-        ShowStatus(string.Empty);
+        // The max-attachments error above stays shown when files were dropped.
+        if (selected.Count == dialog.FileNames.Length)
+            ShowStatus(string.Empty);
     }
 
     /// <summary>
@@ -203,6 +205,7 @@ public partial class FeedbackWindow : Window
 
     private void ButtonClearAttachments_Click(object sender, RoutedEventArgs e)
     {
+        if (_isSubmitting) return;
         _selectedAttachments.Clear();
         RefreshAttachmentSummary();
     }
@@ -252,8 +255,8 @@ public partial class FeedbackWindow : Window
             return;
         }
 
-        // From here until the finally block, close, cancel, picking and a second submit are all
-        // refused, so the attachment list and the window stay put while awaits run.
+        // From here until the finally block, close, cancel, picking, clearing and a second submit
+        // are all refused, so the attachment list and the window stay put while awaits run.
         _isSubmitting = true;
         ButtonSubmit.IsEnabled = false;
         ButtonCancel.IsEnabled = false;
