@@ -600,7 +600,11 @@ public partial class MainWindow : Window
 		{
 			try
 			{
-				await Task.Run(() => process.WaitForExit(30000));
+				// WaitForExit returns false when the 30 seconds run out; the launcher is then ended.
+				if (!await Task.Run(() => process.WaitForExit(30000)))
+				{
+					process.Kill();
+				}
 			}
 			catch
 			{

@@ -89,8 +89,14 @@ namespace Updater.Scripts
                     return;
                 }
 
-                // An existing file at least as long as the remote size counts as complete and no
-                // request is sent.
+                // A file longer than the remote one is stale and is fetched again from the start.
+                if (downloadedSize > totalSize)
+                {
+                    downloadedSize = 0;
+                }
+
+                // An existing file as long as the remote size counts as complete and no request is
+                // sent.
                 if (downloadedSize >= totalSize)
                 {
                     OnProgressChanged(totalSize, totalSize, 100);
@@ -285,16 +291,17 @@ namespace Updater.Scripts
         }
 
         /// <summary>
-        /// Clears the pause flag so the completion message reads cancelled.
+        /// Clears the pause flag before cancelling, so the completion message reads cancelled.
         /// </summary>
         public void CancelDownload()
         {
-            _cts?.Cancel();
             _isPaused = false;
+            _cts?.Cancel();
         }
 
         /// <summary>
-        /// Tries HEAD first, then a one-byte range GET; returns -1 when neither yields a size.
+        /// Tries HEAD first, then a one-byte range GET; returns -1 when neither yields a size. A
+        /// cancel, or a network error on the GET, is thrown, so a partial file is not discarded.
         /// </summary>
         private async Task<long> GetFileTotalSizeAsync(string url)
         {
@@ -310,7 +317,7 @@ namespace Updater.Scripts
                     return response.Content.Headers.ContentLength.Value;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (_cts?.IsCancellationRequested != true)
             {
                 Logger.Warn($"HEAD 请求失败，URL={url}, Error={ex.Message}");
             }
@@ -351,7 +358,7 @@ namespace Updater.Scripts
                     return response.Content.Headers.ContentLength.Value;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (_cts?.IsCancellationRequested != true && ex is not HttpRequestException)
             {
                 Logger.Warn($"文件大小探测请求失败，URL={url}, Error={ex.Message}");
             }
