@@ -43,8 +43,9 @@ public sealed class SpeedMeter
             long now = Stopwatch.GetTimestamp();
             _samples.Enqueue((now, _cumulativeBytes));
 
-            // 只保留窗口内的样本；队列超长时丢最旧的，防止极小吞吐下无限增长
-            while (_samples.Count > _maxSamples || (_samples.Count > 1 && now - _samples.Peek().Time > _windowTicks))
+            // 只保留窗口内的样本，但至少留下上一次写入的样本，写入间隔超过窗口时速度也能更新；
+            // 队列超长时丢最旧的，防止极小吞吐下无限增长
+            while (_samples.Count > _maxSamples || (_samples.Count > 2 && now - _samples.Peek().Time > _windowTicks))
                 _samples.Dequeue();
 
             if (_samples.Count >= 2)
