@@ -195,7 +195,7 @@ namespace SolreLia
                 {
                     // The tab key is passed as the item Type, so the same source item can appear
                     // in several tabs with a different Type each time.
-                    var model = dm(item, "Latest");
+                    var model = ToNewsItemModel(item, "Latest");
                     _newsTabDic["Latest"].NewsList.Add(model);
                     if (!string.IsNullOrEmpty(model.ImageUrl))
                     {
@@ -210,7 +210,7 @@ namespace SolreLia
             {
                 foreach (var item in resp.Announcement)
                 {
-                    var model = dm(item, "Notice");
+                    var model = ToNewsItemModel(item, "Notice");
                     _newsTabDic["Notice"].NewsList.Add(model);
                     if (!string.IsNullOrEmpty(model.ImageUrl))
                     {
@@ -225,7 +225,7 @@ namespace SolreLia
             {
                 foreach (var item in resp.News)
                 {
-                    var model = dm(item, "News");
+                    var model = ToNewsItemModel(item, "News");
                     _newsTabDic["News"].NewsList.Add(model);
                     if (!string.IsNullOrEmpty(model.ImageUrl))
                     {
@@ -1451,7 +1451,7 @@ namespace SolreLia
         /// <summary>
         /// 将接口返回的新闻项转换为界面使用的新闻模型
         /// </summary>
-        internal static NewsItemModel dm(NewsItem src, string defaultType)
+        internal static NewsItemModel ToNewsItemModel(NewsItem src, string defaultType)
         {
             // A relative photo path that starts with "/" is joined to BaseHost with exactly one
             // slash. A full URL is left as it is.
@@ -1466,7 +1466,7 @@ namespace SolreLia
             var summary = !string.IsNullOrEmpty(src.SeoDes) ? src.SeoDes :
                           (!string.IsNullOrEmpty(src.Detail) ? src.Detail : src.Content);
 
-            var model = new NewsItemModel
+            return new NewsItemModel
             {
                 Id = src.Id.ToString(),
                 Title = src.Title ?? string.Empty,
@@ -1476,8 +1476,6 @@ namespace SolreLia
                 LinkUrl = src.Url ?? string.Empty,
                 Type = defaultType
             };
-
-            return model;
         }
         #endregion
 

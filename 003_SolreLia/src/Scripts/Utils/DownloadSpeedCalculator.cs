@@ -56,13 +56,11 @@ namespace SolreLia.Scripts.Utils
                 // Drops the oldest samples first so the queue never exceeds the window size.
                 while (_dataQueue.Count >= _maxDataPoints)
                     _dataQueue.Dequeue();
-                var now = DateTimeOffset.UtcNow;
-                var dd = new DownloadData
+                _dataQueue.Enqueue(new DownloadData
                 {
-                    Timestamp = now,
+                    Timestamp = DateTimeOffset.UtcNow,
                     BytesDownloaded = bytesDownloaded
-                };
-                _dataQueue.Enqueue(dd);
+                });
                 UpdateAverageSpeed();
             }
         }
